@@ -131,54 +131,43 @@ namespace WELTAREL.XpsDocument
         public PartResourceDictionary(string uri, EXpsCompressionOptions compression) : base(uri, compression) { }
     }
 
-    internal class PartImage : XpsPart, IPartImage
+    /// <summary>
+    /// A part that keeps its content type.
+    /// </summary>
+    internal abstract class TypedPart : XpsPart
     {
-        private string contentType;
+        protected string contentType;
 
-        public PartImage(string uri, EXpsCompressionOptions compression, string contentType) : base(uri, compression)
+        protected TypedPart(string uri, EXpsCompressionOptions compression, string contentType) : base(uri, compression)
         {
             this.contentType = contentType;
         }
-
-        public void GetImageProperties(out string pContentType)
-        {
-            pContentType = contentType;
-        }
-
-        public void SetImageContent(string pContentType)
-        {
-            contentType = pContentType;
-        }
     }
 
-    internal class PartThumbnail : XpsPart, IPartThumbnail
+    internal class PartImage : TypedPart, IPartImage
     {
-        private string contentType;
+        public PartImage(string uri, EXpsCompressionOptions compression, string contentType) : base(uri, compression, contentType) { }
 
-        public PartThumbnail(string uri, EXpsCompressionOptions compression, string contentType) : base(uri, compression)
-        {
-            this.contentType = contentType;
-        }
+        public void GetImageProperties(out string pContentType) { pContentType = contentType; }
 
-        public void GetThumbnailProperties(out string pContentType)
-        {
-            pContentType = contentType;
-        }
-
-        public void SetThumbnailContent(string pContentType)
-        {
-            contentType = pContentType;
-        }
+        public void SetImageContent(string pContentType) { contentType = pContentType; }
     }
 
-    internal class PartFont : XpsPart, IPartFont
+    internal class PartThumbnail : TypedPart, IPartThumbnail
     {
-        private string contentType;
+        public PartThumbnail(string uri, EXpsCompressionOptions compression, string contentType) : base(uri, compression, contentType) { }
+
+        public void GetThumbnailProperties(out string pContentType) { pContentType = contentType; }
+
+        public void SetThumbnailContent(string pContentType) { contentType = pContentType; }
+    }
+
+    internal class PartFont : TypedPart, IPartFont
+    {
         private EXpsFontOptions options;
 
-        public PartFont(string uri, EXpsCompressionOptions compression, string contentType, EXpsFontOptions options) : base(uri, compression)
+        public PartFont(string uri, EXpsCompressionOptions compression, string contentType, EXpsFontOptions options) : base(uri, compression, contentType)
         {
-            this.contentType = contentType;
             this.options = options;
         }
 
@@ -188,15 +177,9 @@ namespace WELTAREL.XpsDocument
             pFontOptions = options;
         }
 
-        public void SetFontContent(string pContentType)
-        {
-            contentType = pContentType;
-        }
+        public void SetFontContent(string pContentType) { contentType = pContentType; }
 
-        public void SetFontOptions(EXpsFontOptions options)
-        {
-            this.options = options;
-        }
+        public void SetFontOptions(EXpsFontOptions options) { this.options = options; }
     }
 
     /// <summary>
