@@ -183,24 +183,25 @@ namespace WELTAREL.XpsDocument
     }
 
     /// <summary>
-    /// A part's print ticket. Asking for one that was never set throws E_ElementNotFound.
+    /// An element that a part may hold, such as its print ticket or its thumbnail. Asking for one
+    /// that was never set throws E_ElementNotFound.
     /// </summary>
-    internal class PrintTicketSlot
+    internal class ElementSlot<T> where T : class
     {
-        private IPartPrintTicket printTicket;
+        private T element;
 
-        public void GetPrintTicket(out IPartPrintTicket ppPrintTicket)
+        public T Get()
         {
-            if (printTicket == null)
+            if (element == null)
             {
                 throw new E_ElementNotFound();
             }
-            ppPrintTicket = printTicket;
+            return element;
         }
 
-        public void SetPrintTicket(IPartPrintTicket pPrintTicket)
+        public void Set(T element)
         {
-            printTicket = pPrintTicket;
+            this.element = element;
         }
     }
 
@@ -210,19 +211,19 @@ namespace WELTAREL.XpsDocument
     /// </summary>
     internal class FixedPage : XpsPart, IFixedPage
     {
-        private readonly PrintTicketSlot printTicket = new PrintTicketSlot();
+        private readonly ElementSlot<IPartPrintTicket> printTicket = new ElementSlot<IPartPrintTicket>();
         private readonly List<KeyValuePair<string, object>> resources = new List<KeyValuePair<string, object>>();
 
         public FixedPage(string uri, EXpsCompressionOptions compression) : base(uri, compression) { }
 
         public void GetPrintTicket(out IPartPrintTicket ppPrintTicket)
         {
-            printTicket.GetPrintTicket(out ppPrintTicket);
+            ppPrintTicket = printTicket.Get();
         }
 
         public void SetPrintTicket(IPartPrintTicket ppPrintTicket)
         {
-            printTicket.SetPrintTicket(ppPrintTicket);
+            printTicket.Set(ppPrintTicket);
         }
 
         public void GetPagePart(string uri, out object ppUnk)
@@ -340,12 +341,12 @@ namespace WELTAREL.XpsDocument
     internal abstract class TicketedPart
     {
         private readonly string uri;
-        private readonly PrintTicketSlot printTicket = new PrintTicketSlot();
+        private readonly ElementSlot<IPartPrintTicket> printTicket = new ElementSlot<IPartPrintTicket>();
 
         protected TicketedPart(string uri, IPartPrintTicket printTicket)
         {
             this.uri = uri;
-            this.printTicket.SetPrintTicket(printTicket);
+            this.printTicket.Set(printTicket);
         }
 
         public void GetUri(out string uri)
@@ -355,12 +356,12 @@ namespace WELTAREL.XpsDocument
 
         public void GetPrintTicket(out IPartPrintTicket ppPrintTicket)
         {
-            printTicket.GetPrintTicket(out ppPrintTicket);
+            ppPrintTicket = printTicket.Get();
         }
 
         public void SetPrintTicket(IPartPrintTicket pPrintTicket)
         {
-            printTicket.SetPrintTicket(pPrintTicket);
+            printTicket.Set(pPrintTicket);
         }
     }
 
@@ -379,25 +380,21 @@ namespace WELTAREL.XpsDocument
     /// </summary>
     internal class XpsDocumentRoot : IXpsDocument
     {
-        private IPartThumbnail thumbnail;
+        private readonly ElementSlot<IPartThumbnail> thumbnail = new ElementSlot<IPartThumbnail>();
 
         public XpsDocumentRoot(IPartThumbnail thumbnail)
         {
-            this.thumbnail = thumbnail;
+            this.thumbnail.Set(thumbnail);
         }
 
         public void GetThumbnail(out IPartThumbnail ppThumbnail)
         {
-            if (thumbnail == null)
-            {
-                throw new E_ElementNotFound();
-            }
-            ppThumbnail = thumbnail;
+            ppThumbnail = thumbnail.Get();
         }
 
         public void SetThumbnail(IPartThumbnail pThumbnail)
         {
-            thumbnail = pThumbnail;
+            thumbnail.Set(pThumbnail);
         }
     }
 }
