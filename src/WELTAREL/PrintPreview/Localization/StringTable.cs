@@ -1,26 +1,14 @@
 namespace WELTAREL.PrintPreview.Localization
 {
     /// <summary>
-    /// Where the code keeps its strings. This library holds no texts: but for the pipe paths
-    /// that Windows names, each member returns its own name.
+    /// Where the code keeps its strings. This library holds no texts: each member returns its own
+    /// name, with no exception.
     /// </summary>
     internal static class StringTable
     {
-        /// <summary>
-        /// The path of a pipe on this machine; {0} is the pipe's name.
-        /// </summary>
-        public static string Φ() { return @"\\.\pipe\{0}"; }
-
-        /// <summary>
-        /// The path of a pipe on a server; {0} is the server's name, {1} the pipe's.
-        /// </summary>
-        public static string Χ() { return @"\\{0}\pipe\{1}"; }
-
-        /// <summary>
-        /// The separator before the pipe's own name in its path.
-        /// </summary>
-        public static string Κ() { return @"\"; }
-
+        public static string Φ() { return nameof(Φ); }
+        public static string Χ() { return nameof(Χ); }
+        public static string Κ() { return nameof(Κ); }
         public static string ReadText26() { return nameof(ReadText26); }
         public static string Α() { return nameof(Α); }
         public static string Β() { return nameof(Β); }
