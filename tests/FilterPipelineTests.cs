@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
+using App.Strings;
 using WELTAREL.PrinterLib;
 using WELTAREL.XpsDocument;
 using Xunit;
@@ -10,11 +12,11 @@ namespace WELTAREL.XpsFilterPipeline.Tests
 {
     public class FilterPipelineTests
     {
-        private static PrinterDriverPipelineFilterInfo StandInFilter(string name)
+        private static PrinterDriverPipelineFilterInfo StandInFilter(string name, string file = "libxpsfilterstub.so")
         {
             Guid provider = typeof(IXpsDocumentProvider).GUID;
             Guid consumer = typeof(IXpsDocumentConsumer).GUID;
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libxpsfilterstub.so");
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
             return new PrinterDriverPipelineFilterInfo(name, path, Guid.NewGuid(), provider, consumer);
         }
 
@@ -33,6 +35,29 @@ namespace WELTAREL.XpsFilterPipeline.Tests
             object font;
             page.GetPagePart(SpooledJob.FontUri, out font);
             Assert.Equal("font", SpooledJob.Content((IPartFont)font));
+
+            // Each filter stage's consumer releases the resource pointers that it walked.
+            Assert.Equal(0, Marshal.Release(Marshal.GetIUnknownForObject(font)));
+        }
+
+        [Fact]
+        public void FilterThatFailsToLoadStopsTheJobWithItsError()
+        {
+            PipelineStatusHolder status = new PipelineStatusHolder();
+            IXpsPackagePartWriter input = null;
+            IXpsPackagePartWriter output = null;
+            XpsData inputData = new XpsData(ref input);
+            XpsData outputData = new XpsData(ref output);
+            PipelineRunner runner = PipelineRunnerTests.MakeRunner(new[] { StandInFilter("Missing", "missing.so") }, status, new List<NewPageEventArgs>());
+            using (XpsPartFactory factory = new XpsPartFactory())
+            {
+                SpooledJob.Write(factory, input, 1);
+                input.CloseWriter();
+                Thread start = new Thread(() => runner.Start(inputData.GetXpsPackageReader(), output)) { IsBackground = true };
+                start.Start();
+                Assert.True(start.Join(20000));
+            }
+            Assert.Equal(PipelineStatusError.FILTER_ERROR, status.Error);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using App.Strings;
 using WELTAREL.PrinterLib;
@@ -94,6 +95,23 @@ namespace WELTAREL.XpsFilterPipeline.Tests
             PreviewStatusChangeEventArgs change = Assert.Single(changes);
             Assert.Equal(PipelineStatus.CANCELLED, change.Status);
             Assert.Equal(PipelineStatusError.USER_CANCEL, change.Error);
+        }
+
+        [Fact]
+        public void UnknownPartKeepsAReferenceOfItsOwnInTheQueue()
+        {
+            Queue<IntPtr> queue = new Queue<IntPtr>();
+            using (XpsPartFactory factory = new XpsPartFactory())
+            using (AutoResetEvent sent = new AutoResetEvent(false))
+            {
+                XpsQueueConsumer consumer = new XpsQueueConsumer(queue, new object(), factory, 0, sent);
+                IntPtr part = Marshal.GetIUnknownForObject(factory.GetIFixedDocument(SpooledJob.DocumentUri, null));
+                consumer.SendXpsUnknown(part);
+
+                // The filter keeps and releases its own reference; the queue's is the reader's.
+                Assert.Equal(1, Marshal.Release(part));
+                Assert.Equal(0, Marshal.Release(queue.Dequeue()));
+            }
         }
 
         [Fact]

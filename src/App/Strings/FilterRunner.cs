@@ -92,6 +92,8 @@ namespace App.Strings
             }
             catch (Exception)
             {
+                // A failed stage sends no end marker, so the error stops the stages that wait on it.
+                previewstatus.SetError(PipelineStatusError.FILTER_ERROR);
             }
             finally
             {

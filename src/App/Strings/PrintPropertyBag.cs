@@ -118,15 +118,15 @@ namespace App.Strings
         /// </summary>
         public Boolean DeleteProperty([MarshalAs(UnmanagedType.LPWStr)] String pszName)
         {
-            Object pVar = dictionary[pszName];
             lock (locker)
             {
+                Object pVar = dictionary[pszName];
                 if (pVar != null && pVar is IDisposable)
                 {
                     ((IDisposable)pVar).Dispose();
                 }
+                return dictionary.Remove(pszName);
             }
-            return dictionary.Remove(pszName);
         }
         #endregion
 

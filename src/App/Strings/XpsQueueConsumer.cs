@@ -56,8 +56,12 @@ namespace App.Strings
         #region Public Methods
         public void SendXpsUnknown(IntPtr pUnknown)
         {
-            // Enqueued without taking xpsPartsLock, unlike every other Send method.
-            xpsParts.Enqueue(pUnknown);
+            // The sender keeps its own reference, so the queue takes one for the reader.
+            Marshal.AddRef(pUnknown);
+            lock (xpsPartsLock)
+            {
+                xpsParts.Enqueue(pUnknown);
+            }
             this.xpsPartEvent.Set();
         }
 
@@ -187,6 +191,7 @@ namespace App.Strings
                 // pointer is used here.
                 xpspartiterator.Current(ref wszName, ref pInterface);
                 partbase = (IPartBase)Marshal.GetObjectForIUnknown(pInterface);
+                Marshal.Release(pInterface);
                 xpsPartFactory.UpdatePart(partbase, filterLevel);
                 xpspartiterator.Next();
             }

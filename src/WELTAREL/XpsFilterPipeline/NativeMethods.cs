@@ -95,7 +95,7 @@ namespace WELTAREL.XpsFilterPipeline
             string StringSecurityDescriptor,
             Int32 StringSDRevision,
             out IntPtr SecurityDescriptor,
-            out UInt64 securityDescriptorSize
+            out UInt32 securityDescriptorSize
         );
 
         [DllImport("kernel32.dll")]
@@ -114,6 +114,10 @@ namespace WELTAREL.XpsFilterPipeline
                               UInt32 inBufferSize,
                               UInt32 defaultTimeout,
                               IntPtr securityAttributes);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool CancelIo(IntPtr hFile);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool GetOverlappedResult(IntPtr hFile,IntPtr lpOverlapped, out uint lpNumberOfBytesTransferred,bool bWait);

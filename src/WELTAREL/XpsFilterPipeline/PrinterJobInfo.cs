@@ -63,11 +63,11 @@ namespace WELTAREL.XpsFilterPipeline {
             try {
                 // Failures, such as a job that has already gone, are swallowed, so a cancel
                 // request never throws.
-                PrintSystemJobInfo jobInfo = PrintSystemJobInfo.Get(queue, this.jobId);
-                if (jobInfo != null) {
-                    jobInfo.Cancel();
+                using (PrintSystemJobInfo jobInfo = PrintSystemJobInfo.Get(queue, this.jobId)) {
+                    if (jobInfo != null) {
+                        jobInfo.Cancel();
+                    }
                 }
-                jobInfo.Dispose();
             } catch (Exception) {
             }
         }
@@ -90,16 +90,16 @@ namespace WELTAREL.XpsFilterPipeline {
         /// </summary>
         /// <returns>JOBs are in the print queue</returns>
         public bool IsPrintJobStillInPrintQueue() {
-            PrintJobInfoCollection jobInfoCollection;
             try {
                 // Need refresh because really cached info by func GetPrintJobInfoCollection()
                 // So We need get new info.
                 queue.Refresh();
-                jobInfoCollection = queue.GetPrintJobInfoCollection();
-
-                foreach (PrintSystemJobInfo pji in jobInfoCollection) {
-                    if (pji.JobIdentifier == this.jobId) {
-                        return true;
+                // Disposing the collection disposes each job info that it holds.
+                using (PrintJobInfoCollection jobInfoCollection = queue.GetPrintJobInfoCollection()) {
+                    foreach (PrintSystemJobInfo pji in jobInfoCollection) {
+                        if (pji.JobIdentifier == this.jobId) {
+                            return true;
+                        }
                     }
                 }
             } catch (Exception) {
@@ -156,8 +156,8 @@ namespace WELTAREL.XpsFilterPipeline {
             PrintSystemJobInfo jobInfo = PrintSystemJobInfo.Get(queue, this.jobId);
             if (jobInfo != null) {
                 status = jobInfo.JobStatus;
+                jobInfo.Dispose();
             }
-            jobInfo.Dispose();
 
             return status;
         }

@@ -31,6 +31,12 @@ namespace WELTAREL.XpsFilterPipeline
         private IXpsPackageReader xpsPackageReader;
         private IXpsPackagePartWriter xpsPackagepartWriter;
 
+        /// <summary>
+        /// The worker thread of the last StartAsync; a new job waits for it before it replaces
+        /// the state of the running one.
+        /// </summary>
+        private Thread runThread;
+
         #region Events
         public event NewPageEventHandler NewPageEvent;
         public event JobFinishedEventHandler FinishedEvent;
@@ -105,6 +111,7 @@ namespace WELTAREL.XpsFilterPipeline
         {
             lock (locker)
             {
+                WaitForRunThread();
                 xpsPartGenerator = inputxps;
 
                 // The writer field is passed by ref, so the XpsData constructor can assign the
@@ -130,6 +137,7 @@ namespace WELTAREL.XpsFilterPipeline
         {
             lock (locker)
             {
+                WaitForRunThread();
                 xpsPartGenerator = inputxps;
 
                 outputxpsdata = new XpsData(ref xpsPackagepartWriter);
@@ -148,6 +156,16 @@ namespace WELTAREL.XpsFilterPipeline
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Name = Pipeline.THREAD_NAME;
                 thread.Start();
+                runThread = thread;
+            }
+        }
+
+        private void WaitForRunThread()
+        {
+            // A job started from the worker's own events cannot wait for the worker.
+            if (runThread != null && runThread != Thread.CurrentThread)
+            {
+                runThread.Join();
             }
         }
 

@@ -429,7 +429,8 @@ namespace WELTAREL.XpsFilterPipeline {
           }
         }
       } catch {
-        // do nothing
+        // A failure ends the job as cancelled, so its consumers are not left waiting for an event.
+        this.cancelled = true;
       } finally {
         // close package writer
         if (this.packageWriter != null) {
@@ -490,10 +491,14 @@ namespace WELTAREL.XpsFilterPipeline {
           return true;
         }
         if (this.cancelled) {
-          return false;
+          break;
         }
       } while (this.jobInfo.IsPrintJobStatusOK());
       this.cancelled = true;
+      // The pending read is cancelled and waited for, so it no longer writes to its buffer.
+      uint read;
+      NativeMethods.CancelIo(this.pipeHandle);
+      NativeMethods.GetOverlappedResult(this.pipeHandle, this.overlappedPtr, out read, true);
       return false;
     }
 
@@ -525,7 +530,9 @@ namespace WELTAREL.XpsFilterPipeline {
         this.overlapped.OffsetHigh = 0;
         int result = NativeMethods.ReadFile(this.pipeHandle, new IntPtr(dataPtr.ToInt64() + Convert.ToInt64(total)), size - total, out read, this.overlappedPtr);
         if (result == 0 && Marshal.GetLastWin32Error() == NativeMethods.ERROR_IO_PENDING) {
-          this.WaitForRead();
+          if (!this.WaitForRead()) {
+            throw new Exception(StringTable.Ι());
+          }
           NativeMethods.GetOverlappedResult(this.pipeHandle, this.overlappedPtr, out read, true);
         } else if (result == 0) {
           throw new Exception(StringTable.Ι());
@@ -553,26 +560,31 @@ namespace WELTAREL.XpsFilterPipeline {
         allocated = true;
       }
       string text;
-      do {
-        this.readEvent.Reset();
-        this.overlapped.EventHandle = this.readEvent.SafeWaitHandle.DangerousGetHandle();
-        this.overlapped.InternalLow = IntPtr.Zero;
-        this.overlapped.InternalHigh = IntPtr.Zero;
-        this.overlapped.OffsetLow = 0;
-        this.overlapped.OffsetHigh = 0;
-        int result = NativeMethods.ReadFile(this.pipeHandle, new IntPtr(target.ToInt64() + Convert.ToInt64(total)), length - total, out read, this.overlappedPtr);
-        if (result == 0 && Marshal.GetLastWin32Error() == NativeMethods.ERROR_IO_PENDING) {
-          this.WaitForRead();
-          NativeMethods.GetOverlappedResult(this.pipeHandle, this.overlappedPtr, out read, true);
-        } else if (result == 0) {
-          throw new Exception(StringTable.Θ());
-        }
-        total += read;
-      } while (length > total);
+      try {
+        do {
+          this.readEvent.Reset();
+          this.overlapped.EventHandle = this.readEvent.SafeWaitHandle.DangerousGetHandle();
+          this.overlapped.InternalLow = IntPtr.Zero;
+          this.overlapped.InternalHigh = IntPtr.Zero;
+          this.overlapped.OffsetLow = 0;
+          this.overlapped.OffsetHigh = 0;
+          int result = NativeMethods.ReadFile(this.pipeHandle, new IntPtr(target.ToInt64() + Convert.ToInt64(total)), length - total, out read, this.overlappedPtr);
+          if (result == 0 && Marshal.GetLastWin32Error() == NativeMethods.ERROR_IO_PENDING) {
+            if (!this.WaitForRead()) {
+              throw new Exception(StringTable.Θ());
+            }
+            NativeMethods.GetOverlappedResult(this.pipeHandle, this.overlappedPtr, out read, true);
+          } else if (result == 0) {
+            throw new Exception(StringTable.Θ());
+          }
+          total += read;
+        } while (length > total);
 
-      text = Marshal.PtrToStringAuto(target, Convert.ToInt32(length / 2));
-      if (allocated) {
-        Marshal.FreeHGlobal(target);
+        text = Marshal.PtrToStringAuto(target, Convert.ToInt32(length / 2));
+      } finally {
+        if (allocated) {
+          Marshal.FreeHGlobal(target);
+        }
       }
       return text;
     }
@@ -606,7 +618,9 @@ namespace WELTAREL.XpsFilterPipeline {
           this.overlapped.OffsetHigh = 0;
           int result = NativeMethods.ReadFile(this.pipeHandle, dataPtr, chunkSize - chunkRead, out read, this.overlappedPtr);
           if (result == 0 && Marshal.GetLastWin32Error() == NativeMethods.ERROR_IO_PENDING) {
-            this.WaitForRead();
+            if (!this.WaitForRead()) {
+              throw new Exception(StringTable.Ζ());
+            }
             NativeMethods.GetOverlappedResult(this.pipeHandle, this.overlappedPtr, out read, true);
           } else if (result == 0) {
             throw new Exception(StringTable.Ζ());
