@@ -15,7 +15,7 @@ namespace App.Strings {
         private void LoadThread() {
             Queue<IntPtr> queue = queueList[0];
             object queueLock = queueLockList[0];
-            AutoResetEvent queueEvent = pictureEventList[0];
+            AutoResetEvent queueEvent = queueEventList[0];
             try {
                 object part;
                 while (pipelineStatus.IsUpdating() && (part = inputXpsGenerator.GetXpsPart()) != null) {
@@ -45,7 +45,7 @@ namespace App.Strings {
             int last = queueList.Count - 1;
             Queue<IntPtr> queue = queueList[last];
             object queueLock = queueLockList[last];
-            AutoResetEvent queueEvent = pictureEventList[last];
+            AutoResetEvent queueEvent = queueEventList[last];
             int pageNumber = 0;
             Uri documentUri = null;
             Uri sequenceUri = null;

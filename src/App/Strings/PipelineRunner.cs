@@ -27,7 +27,7 @@ namespace App.Strings {
         /// </summary>
         private readonly List<Queue<IntPtr>> queueList;
         private readonly List<object> queueLockList;
-        private readonly List<AutoResetEvent> pictureEventList;
+        private readonly List<AutoResetEvent> queueEventList;
         private XpsPartFactory spoolingFactory;
         private IXpsPartGenerator inputXpsGenerator;
         /// <summary>
@@ -51,7 +51,7 @@ namespace App.Strings {
             pipelineStatus = pipelinestatus;
             queueList = new List<Queue<IntPtr>>();
             queueLockList = new List<object>();
-            pictureEventList = new List<AutoResetEvent>();
+            queueEventList = new List<AutoResetEvent>();
             spoolingFactory = null;
         }
 
@@ -77,7 +77,7 @@ namespace App.Strings {
                 queueLockList.Add(inLock);
 
                 AutoResetEvent inEvent = new AutoResetEvent(false);
-                pictureEventList.Add(inEvent);
+                queueEventList.Add(inEvent);
 
                 // Set before the loader thread starts so LoadThread can read it; the finally block
                 // also calls Cancel on it, so Start must not fail before this line.
@@ -102,7 +102,7 @@ namespace App.Strings {
                     queueLockList.Add(outLock);
 
                     outEvent = new AutoResetEvent(false);
-                    pictureEventList.Add(outEvent);
+                    queueEventList.Add(outEvent);
 
                     // The filter reads from the previous stage's queue and writes to a fresh one;
                     // filterIndex tells the consumer which stage the parts came from.
@@ -140,8 +140,8 @@ namespace App.Strings {
                 // Runs on success and on failure; Cancel stops the generator so the loader does
                 // not keep feeding queues that are about to be cleared.
                 lock (pipeControllerDisposeLock) {
-                    foreach (AutoResetEvent pevent in pictureEventList) pevent.Close();
-                    pictureEventList.Clear();
+                    foreach (AutoResetEvent queueEvent in queueEventList) queueEvent.Close();
+                    queueEventList.Clear();
                     queueList.Clear();
                     queueLockList.Clear();
                     inputXpsGenerator.Cancel();
@@ -177,8 +177,8 @@ namespace App.Strings {
     /// </summary>
     internal class XpsPartProvider : IXpsDocumentProvider {
         private Queue<IntPtr> queue;
-        private object Lock;
-        private AutoResetEvent AutoResetEvent;
+        private object queueLock;
+        private AutoResetEvent queueEvent;
         private PipelineStatusHolder pipelineStatus;
         private bool isCancelled;
 
@@ -191,8 +191,8 @@ namespace App.Strings {
         /// <param name="previewstatus">Status of Pipeline</param>
         public XpsPartProvider(Queue<IntPtr> xpsParts, object xpsPartsLock, AutoResetEvent xpsPartEvent, PipelineStatusHolder previewstatus) {
             queue = xpsParts;
-            Lock = xpsPartsLock;
-            AutoResetEvent = xpsPartEvent;
+            queueLock = xpsPartsLock;
+            queueEvent = xpsPartEvent;
             pipelineStatus = previewstatus;
         }
 
@@ -204,20 +204,20 @@ namespace App.Strings {
         public void GetXpsPart(out IntPtr ppIXpsPart) {
             ppIXpsPart = IntPtr.Zero;
             int count;
-            lock (Lock) { count = queue.Count; }
+            lock (queueLock) { count = queue.Count; }
 
             // Polls every 5 seconds as well as waking on the event, so a change of pipeline status
             // is seen even when no part arrives.
             while (count <= 0 && pipelineStatus.IsUpdating() && false == isCancelled) {
-                AutoResetEvent.WaitOne(5 * 1000, true);
-                lock (Lock) { count = queue.Count; }
+                queueEvent.WaitOne(5 * 1000, true);
+                lock (queueLock) { count = queue.Count; }
             }
             // Once the pipeline leaves SPOOLING/UPDATING, parts still in the queue are not handed
             // out; the filter gets IntPtr.Zero.
             if (false == pipelineStatus.IsUpdating() || isCancelled) {
                 ppIXpsPart = IntPtr.Zero;
             } else {
-                lock (Lock) {
+                lock (queueLock) {
                     ppIXpsPart = queue.Dequeue();
                 }
             }
