@@ -64,11 +64,9 @@ namespace App.Strings {
         /// </summary>
         public PipelineStatus Status {
             get {
-                PipelineStatus tempStatus;
                 lock (pipelineStatusLock) {
-                    tempStatus = this.status;
+                    return this.status;
                 }
-                return tempStatus;
             }
         }
 
@@ -77,11 +75,9 @@ namespace App.Strings {
         /// </summary>
         public PipelineStatusError Error {
             get {
-                PipelineStatusError tempError;
                 lock (pipelineStatusLock) {
-                    tempError = this.error;
+                    return this.error;
                 }
-                return tempError;
             }
         }
         /// <summary>
@@ -108,7 +104,7 @@ namespace App.Strings {
         /// </summary>
         /// <returns>If true, we are in the CANCELLING or CANCELLED.</returns>
         public bool IsCancel() {
-            return (Status == PipelineStatus.CANCELLED || Status == PipelineStatus.CANCELLING) ? true : false;
+            return Status == PipelineStatus.CANCELLED || Status == PipelineStatus.CANCELLING;
         }
 
         /// <summary>
@@ -116,7 +112,7 @@ namespace App.Strings {
         /// </summary>
         /// <returns>If true, we are in the SPOOLING or UPDATING.</returns>
         public bool IsUpdating() {
-            return (Status == PipelineStatus.SPOOLING || Status == PipelineStatus.UPDATING) ? true : false;
+            return Status == PipelineStatus.SPOOLING || Status == PipelineStatus.UPDATING;
         }
 
         /// <summary>
@@ -124,7 +120,7 @@ namespace App.Strings {
         /// </summary>
         /// <returns>If true, we are in the CANCELLED or FINISHED.</returns>
         public bool IsFinished() {
-            return (Status == PipelineStatus.CANCELLED || Status == PipelineStatus.FINISHED) ? true : false;
+            return Status == PipelineStatus.CANCELLED || Status == PipelineStatus.FINISHED;
         }
 
 
@@ -139,7 +135,7 @@ namespace App.Strings {
                 // Without an error, any change except CANCELLED or CANCELLING is accepted, and an
                 // event fires only when the value really changes.
                 if (this.error == PipelineStatusError.NO_ERROR && status != PipelineStatus.CANCELLED && status != PipelineStatus.CANCELLING) {
-                    // Print the normal time.
+                    // The normal case.
                     if (this.status != status) {
                         this.status = status;
                         changedError = this.error;
@@ -174,7 +170,8 @@ namespace App.Strings {
             PipelineStatus pipelinestatus;
             bool isChange = false;
             lock (pipelineStatusLock) {
-                // to FINISHED after an error clears to CANCEL.
+                // Only the first error counts; while cancelling, or once finished or cancelled, an
+                // error changes nothing.
                 if (this.status == PipelineStatus.CANCELLING) {
                     return;
                 }
