@@ -16,7 +16,7 @@ namespace App.Strings
         /// HRESULT form of the Win32 "network name deleted" error. StartOperation failing with it
         /// is ignored like a cancellation.
         /// </summary>
-        private const int HRESULT_NETNAME_DELETED = unchecked((int)0x8007003F);
+        internal const int HRESULT_NETNAME_DELETED = unchecked((int)0x8007003F);
 
         /// <summary>
         /// Taken from the GuidAttribute on the interface, so the IID requested from the filter

@@ -11,12 +11,11 @@ namespace App.Strings {
     }
 
     public void RequestShutdown(int hrReason, IntPtr pReason) {
-      if (hrReason == -2147024833) {
+      if (hrReason == FilterRunner.HRESULT_NETNAME_DELETED) {
         statusHolder.SetError(PipelineStatusError.ERROR_PRINT_CANCELLED);
         return;
       }
       statusHolder.SetError(PipelineStatusError.FILTER_SHUTDOWN);
-      return;
     }
 
     public void FilterFinished() {
