@@ -58,12 +58,12 @@ namespace App.Strings
                 dll = KernelLibrary.LoadLibrary(filterfilepath);
 
                 // Create Instance
-                CreateFilterFunction num = (CreateFilterFunction)Marshal.GetDelegateForFunctionPointer(
+                CreateFilterFunction createInstance = (CreateFilterFunction)Marshal.GetDelegateForFunctionPointer(
                                         KernelLibrary.GetProcAddress(dll, "_AutogenCreateInstance@12"),
                                         typeof(CreateFilterFunction));
                 // Both GUIDs are passed as 16 raw bytes, matching the fixed-size LPArray
                 // marshalling declared on CreateFilterFunction.
-                num(guid.ToByteArray(), IID_IPrintPipelineFilter.ToByteArray(), out filter);
+                createInstance(guid.ToByteArray(), IID_IPrintPipelineFilter.ToByteArray(), out filter);
 
                 // Initialize Filter
                 filter.InitializeFilter(xfc, propertybag, managercontrol);
