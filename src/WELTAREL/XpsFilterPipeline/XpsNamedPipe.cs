@@ -106,7 +106,7 @@ namespace WELTAREL.XpsFilterPipeline {
         DispatcherOperation offlineOperation = Application.Current.Dispatcher.BeginInvoke(offlineQuery);
         DispatcherOperationStatus offlineStatus;
         do {
-          offlineStatus = offlineOperation.Wait(new TimeSpan(0, 0, 0, 0, 100));
+          offlineStatus = offlineOperation.Wait(TimeSpan.FromMilliseconds(PollIntervalMilliseconds));
           if (offlineStatus == DispatcherOperationStatus.Completed) {
             offline = (bool)offlineOperation.Result;
             break;
@@ -126,7 +126,7 @@ namespace WELTAREL.XpsFilterPipeline {
         DispatcherOperation queueOperation = Application.Current.Dispatcher.BeginInvoke(queueQuery);
         DispatcherOperationStatus queueStatus;
         do {
-          queueStatus = queueOperation.Wait(new TimeSpan(0, 0, 0, 0, 100));
+          queueStatus = queueOperation.Wait(TimeSpan.FromMilliseconds(PollIntervalMilliseconds));
           if (queueStatus == DispatcherOperationStatus.Completed) {
             inQueue = (bool)queueOperation.Result;
             break;
@@ -160,25 +160,22 @@ namespace WELTAREL.XpsFilterPipeline {
       return status;
     }
 
-    private System.Windows.MessageBoxResult ShowMessage(string text, MessageBoxImage icon, MessageBoxButton buttonSet) {
-      string message = text;
-      MessageBoxImage image = icon;
-      MessageBoxButton buttons = buttonSet;
+    private MessageBoxResult ShowMessage(string text, MessageBoxImage icon, MessageBoxButton buttonSet) {
       DispatcherOperation operation = Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new MessageBoxQuery(
         delegate() {
-          var result = System.Windows.MessageBoxResult.None;
+          var result = MessageBoxResult.None;
           if (!this.cancelled) {
-            result = MessageBox.Show(Application.Current.MainWindow, message, LocalizationData.Query(StringTable.ReadText26()), buttons, image);
+            result = MessageBox.Show(Application.Current.MainWindow, text, LocalizationData.Query(StringTable.ReadText26()), buttonSet, icon);
           }
           return result;
         }
       ));
-      var answer = default(System.Windows.MessageBoxResult);
+      var answer = default(MessageBoxResult);
       DispatcherOperationStatus operationStatus;
       do {
-        operationStatus = operation.Wait(new TimeSpan(0, 0, 0, 0, 100));
+        operationStatus = operation.Wait(TimeSpan.FromMilliseconds(PollIntervalMilliseconds));
         if (operationStatus == DispatcherOperationStatus.Completed) {
-          answer = (System.Windows.MessageBoxResult)operation.Result;
+          answer = (MessageBoxResult)operation.Result;
           break;
         }
       } while (!this.cancelled || operationStatus != DispatcherOperationStatus.Pending);
@@ -192,15 +189,13 @@ namespace WELTAREL.XpsFilterPipeline {
       IntPtr handle = NativeMethods.INVALID_HANDLE_VALUE;
       Stopwatch stopwatch = new Stopwatch();
       stopwatch.Start();
-      bool waiting = true;
       bool jobSeenInQueue = false;
       bool offlineWarned = false;
       bool errorRetainedWarned = false;
       bool timeoutWarned = false;
-      while (waiting && !this.cancelled) {
+      while (!this.cancelled) {
         if (NativeMethods.WaitNamedPipe(path, uint.MaxValue)) {
           handle = this.OpenPipeHandle(path);
-          waiting = false;
           break;
         }
         Thread.Sleep(500);
@@ -214,7 +209,6 @@ namespace WELTAREL.XpsFilterPipeline {
             if (stopwatch.ElapsedMilliseconds < 180000 || !this.isJobSelected(this)) {
               continue;
             }
-            waiting = false;
             this.ShowMessage(LocalizationData.Query(StringTable.Μ()), MessageBoxImage.Hand, MessageBoxButton.OK);
             this.cancelled = true;
             this.cancelReported = true;
@@ -224,7 +218,6 @@ namespace WELTAREL.XpsFilterPipeline {
 
         if (status.PrintJobCancelled || (jobSeenInQueue && !status.PrintJobIsStillInPrintQueue)) {
           if (this.isJobSelected(this)) {
-            waiting = false;
             this.ShowMessage(LocalizationData.Query(StringTable.Μ()), MessageBoxImage.Hand, MessageBoxButton.OK);
             this.cancelled = true;
             this.cancelReported = true;
@@ -236,7 +229,6 @@ namespace WELTAREL.XpsFilterPipeline {
           var offlineAnswer = this.ShowMessage(LocalizationData.Query(StringTable.Ξ()), MessageBoxImage.Exclamation, MessageBoxButton.YesNo);
           offlineWarned = true;
           if (offlineAnswer == MessageBoxResult.No) {
-            waiting = false;
             this.cancelReported = true;
             this.jobInfo.CancelJob();
             this.cancelled = true;
@@ -249,7 +241,6 @@ namespace WELTAREL.XpsFilterPipeline {
           var retainedAnswer = this.ShowMessage(LocalizationData.Query(StringTable.Ο()), MessageBoxImage.Exclamation, MessageBoxButton.YesNo);
           errorRetainedWarned = true;
           if (retainedAnswer == MessageBoxResult.No) {
-            waiting = false;
             this.cancelReported = true;
             this.jobInfo.CancelJob();
             this.cancelled = true;
@@ -265,7 +256,6 @@ namespace WELTAREL.XpsFilterPipeline {
             var timeoutAnswer = this.ShowMessage(LocalizationData.Query(StringTable.Π()), MessageBoxImage.Exclamation, MessageBoxButton.YesNo);
             timeoutWarned = true;
             if (timeoutAnswer == MessageBoxResult.No) {
-              waiting = false;
               this.cancelReported = true;
               this.jobInfo.CancelJob();
               this.cancelled = true;
@@ -275,7 +265,6 @@ namespace WELTAREL.XpsFilterPipeline {
             stopwatch.Start();
           }
         } else if (status.PrintJobError && this.isJobSelected(this)) {
-          waiting = false;
           this.ShowMessage(LocalizationData.Query(StringTable.Μ()), MessageBoxImage.Hand, MessageBoxButton.OK);
           this.cancelled = true;
           this.cancelReported = true;
@@ -286,7 +275,7 @@ namespace WELTAREL.XpsFilterPipeline {
     }
 
     private IntPtr OpenPipeHandle(string path) {
-      return NativeMethods.CreateFile(path, 2147483648, 0, IntPtr.Zero, 3, 1073741824, IntPtr.Zero);
+      return NativeMethods.CreateFile(path, 2147483648, 0, IntPtr.Zero, 3, NativeMethods.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
     }
 
     private string GetRegistryPath() {
@@ -303,12 +292,12 @@ namespace WELTAREL.XpsFilterPipeline {
     private void RegisterPipeName() {
       string keyPath = this.GetRegistryPath() + printerInfo.ServerName;
       RegistryKey key;
-      if ((key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(keyPath, true)) != null) {
+      if ((key = Registry.CurrentUser.OpenSubKey(keyPath, true)) != null) {
         if (key.GetValue(printerInfo.PrinterName) != null) {
           // Registry delay timer until 10 seconds
           // Processing sequence: XpsGenerator is able to serve only 1 print job at one time
-          for (int i = 0; i < 100; i++) {
-            System.Threading.Thread.Sleep(100);
+          for (int i = 0; i < RegistryRetryCount; i++) {
+            Thread.Sleep(PollIntervalMilliseconds);
             if (key.GetValue(printerInfo.PrinterName) == null) {
               break;
             }
@@ -316,7 +305,7 @@ namespace WELTAREL.XpsFilterPipeline {
           key.DeleteValue(printerInfo.PrinterName, false);
         }
       } else {
-        key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyPath);
+        key = Registry.CurrentUser.CreateSubKey(keyPath);
       }
       key.SetValue(printerInfo.PrinterName, pipePath.Substring(pipePath.LastIndexOf(StringTable.Κ()) + 1));
       key.Close();
@@ -325,7 +314,7 @@ namespace WELTAREL.XpsFilterPipeline {
     private void UnregisterPipeName() {
       string keyPath = this.GetRegistryPath() + printerInfo.ServerName;
       RegistryKey key;
-      if ((key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(keyPath, true)) != null) {
+      if ((key = Registry.CurrentUser.OpenSubKey(keyPath, true)) != null) {
         if ((string)key.GetValue(printerInfo.PrinterName) == pipePath.Substring(pipePath.LastIndexOf(StringTable.Κ()) + 1)) {
           key.DeleteValue(printerInfo.PrinterName, false);
         }
@@ -389,7 +378,7 @@ namespace WELTAREL.XpsFilterPipeline {
 
         this.partFactory = new XpsPartFactory();
 
-        this.buffer = new byte[65536];
+        this.buffer = new byte[DataSize];
         this.bufferHandle = GCHandle.Alloc(this.buffer, GCHandleType.Pinned);
         this.bufferPtr = this.bufferHandle.AddrOfPinnedObject();
 
@@ -517,10 +506,7 @@ namespace WELTAREL.XpsFilterPipeline {
     private uint ReadUInt32() {
       uint size = 4;
       uint total = 0;
-      uint value = 0;
       uint read;
-      byte[] data = this.buffer;
-      IntPtr dataPtr = this.bufferPtr;
       do {
         this.readEvent.Reset();
         this.overlapped.EventHandle = this.readEvent.SafeWaitHandle.DangerousGetHandle();
@@ -528,7 +514,7 @@ namespace WELTAREL.XpsFilterPipeline {
         this.overlapped.InternalHigh = IntPtr.Zero;
         this.overlapped.OffsetLow = 0;
         this.overlapped.OffsetHigh = 0;
-        int result = NativeMethods.ReadFile(this.pipeHandle, new IntPtr(dataPtr.ToInt64() + Convert.ToInt64(total)), size - total, out read, this.overlappedPtr);
+        int result = NativeMethods.ReadFile(this.pipeHandle, new IntPtr(this.bufferPtr.ToInt64() + total), size - total, out read, this.overlappedPtr);
         if (result == 0 && Marshal.GetLastWin32Error() == NativeMethods.ERROR_IO_PENDING) {
           if (!this.WaitForRead()) {
             throw new Exception(StringTable.Ι());
@@ -539,8 +525,7 @@ namespace WELTAREL.XpsFilterPipeline {
         }
         total += read;
       } while (size > total);
-      value = BitConverter.ToUInt32(data, 0);
-      return value;
+      return BitConverter.ToUInt32(this.buffer, 0);
     }
 
     private string ReadString() {
@@ -568,7 +553,7 @@ namespace WELTAREL.XpsFilterPipeline {
           this.overlapped.InternalHigh = IntPtr.Zero;
           this.overlapped.OffsetLow = 0;
           this.overlapped.OffsetHigh = 0;
-          int result = NativeMethods.ReadFile(this.pipeHandle, new IntPtr(target.ToInt64() + Convert.ToInt64(total)), length - total, out read, this.overlappedPtr);
+          int result = NativeMethods.ReadFile(this.pipeHandle, new IntPtr(target.ToInt64() + total), length - total, out read, this.overlappedPtr);
           if (result == 0 && Marshal.GetLastWin32Error() == NativeMethods.ERROR_IO_PENDING) {
             if (!this.WaitForRead()) {
               throw new Exception(StringTable.Θ());
@@ -594,8 +579,6 @@ namespace WELTAREL.XpsFilterPipeline {
       uint read = 0;
       uint chunkSize = 0;
       uint chunkRead;
-      byte[] data = this.buffer;
-      IntPtr dataPtr = this.bufferPtr;
 
       tag = (EXpsDocumentPartTag)this.ReadUInt32();
       if (tag != EXpsDocumentPartTag.PP_STREAMSTART) {
@@ -616,7 +599,7 @@ namespace WELTAREL.XpsFilterPipeline {
           this.overlapped.InternalHigh = IntPtr.Zero;
           this.overlapped.OffsetLow = 0;
           this.overlapped.OffsetHigh = 0;
-          int result = NativeMethods.ReadFile(this.pipeHandle, dataPtr, chunkSize - chunkRead, out read, this.overlappedPtr);
+          int result = NativeMethods.ReadFile(this.pipeHandle, this.bufferPtr, chunkSize - chunkRead, out read, this.overlappedPtr);
           if (result == 0 && Marshal.GetLastWin32Error() == NativeMethods.ERROR_IO_PENDING) {
             if (!this.WaitForRead()) {
               throw new Exception(StringTable.Ζ());
@@ -625,7 +608,7 @@ namespace WELTAREL.XpsFilterPipeline {
           } else if (result == 0) {
             throw new Exception(StringTable.Ζ());
           }
-          target.Write(data, 0, Convert.ToInt32(read));
+          target.Write(this.buffer, 0, Convert.ToInt32(read));
           chunkRead += read;
         } while (chunkSize > chunkRead);
       }
