@@ -30,9 +30,9 @@ namespace WELTAREL.XpsFilterPipeline {
                 // One file per day, for example 20240105_XPS_Exception.log, appended to; the
                 // folder under %windir% is not created here, and any IO error is passed to the
                 // caller.
-                string filePass = Environment.ExpandEnvironmentVariables("%windir%") + "\\LR\\XPS\\" + timeNow.ToString("yyyyMMdd") + "_XPS_Exception.log";
+                string filePath = Environment.ExpandEnvironmentVariables("%windir%") + "\\LR\\XPS\\" + timeNow.ToString("yyyyMMdd") + "_XPS_Exception.log";
 
-                StreamWriter writer = new StreamWriter(filePass, true);
+                StreamWriter writer = new StreamWriter(filePath, true);
                 writer.WriteLine();
                 writer.WriteLine("[{0}] {1}", source.Length > 0 ? source : "Unknown", Thread.CurrentThread.Name);
                 writer.WriteLine(timeNow.ToString() + " >>");
@@ -74,13 +74,13 @@ namespace WELTAREL.XpsFilterPipeline {
         /// </summary>
         [Conditional("DUMP_EXCEPTION")]
         public static void TimerDump(string timerName, Stopwatch stopWatch, bool isContinue) {
-            string filePass = Environment.ExpandEnvironmentVariables(
+            string filePath = Environment.ExpandEnvironmentVariables(
                  "%windir%") + "\\LR\\XPS\\eRDS_XPS_Performance.log";
             StreamWriter writer = null;
 
             // Logging errors are swallowed so timing never breaks the caller.
             try {
-                writer = new StreamWriter(filePass, true);
+                writer = new StreamWriter(filePath, true);
 
                 if (!isContinue) {
                     writer.WriteLine("");
