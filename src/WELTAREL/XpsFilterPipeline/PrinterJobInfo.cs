@@ -38,7 +38,7 @@ namespace WELTAREL.XpsFilterPipeline {
         /// <param name="jobid">Job ID</param>
         public PrinterJobInfo(string server, string printer, int jobid) {
             // A null or empty server name means the local server; any other name gets a \\ prefix.
-            this.server = (server == null || server.Length == 0) ? (new PrintServer()) : (new System.Printing.PrintServer("\\\\" + server));
+            this.server = (server == null || server.Length == 0) ? new PrintServer() : new PrintServer("\\\\" + server);
             queue = new PrintQueue(this.server, printer);
             this.jobId = jobid;
         }
@@ -73,9 +73,9 @@ namespace WELTAREL.XpsFilterPipeline {
         }
 
         /// <summary>
-        ///     JobStaus is Cancel
+        ///     JobStatus is Cancel
         /// </summary>
-        /// <returns>JobStaus is Cancel</returns>
+        /// <returns>JobStatus is Cancel</returns>
         public bool IsPrintJobCancelled() {
             PrintJobStatus status = this.GetJobStatus();
             // Both a finished delete and one still in progress count as cancelled.

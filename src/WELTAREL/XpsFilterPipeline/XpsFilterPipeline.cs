@@ -107,7 +107,7 @@ namespace WELTAREL.XpsFilterPipeline
             xpsPartGenerator.Cancel();
         }
 
-        public void Start(WELTAREL.XpsDocument.IXpsPartGenerator inputxps, out WELTAREL.XpsDocument.IXpsData outputxpsdata)
+        public void Start(IXpsPartGenerator inputxps, out IXpsData outputxpsdata)
         {
             lock (locker)
             {
@@ -133,7 +133,7 @@ namespace WELTAREL.XpsFilterPipeline
             }
         }
 
-        public void StartAsync(WELTAREL.XpsDocument.IXpsPartGenerator inputxps, out WELTAREL.XpsDocument.IXpsData outputxpsdata)
+        public void StartAsync(IXpsPartGenerator inputxps, out IXpsData outputxpsdata)
         {
             lock (locker)
             {
@@ -233,10 +233,10 @@ namespace WELTAREL.XpsFilterPipeline
         }
 
         /// <summary>
-        /// Stile not implementing a destructor. This class can be used after the dispose since we are reusing the pipeline
-        /// for the Test Print functionality. Of couse, you should dispose it when you do not need it anymore. But this 
-        /// possibility is intentially left out now. Since the test print job needs some seconds after the meta file has
-        /// been created til it is printed...
+        /// Still not implementing a destructor. This class can be used after the dispose since we are reusing the pipeline
+        /// for the Test Print functionality. Of course, you should dispose it when you do not need it anymore. But this
+        /// possibility is intentionally left out now. Since the test print job needs some seconds after the meta file has
+        /// been created till it is printed...
         /// </summary>
         public void Dispose()
         {
