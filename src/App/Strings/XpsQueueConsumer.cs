@@ -182,8 +182,8 @@ namespace App.Strings
             IXpsPartIterator xpspartiterator;
             fixedpage.GetXpsPartIterator(out xpspartiterator);
 
-            IntPtr pInterface = default(IntPtr);
-            String wszName = default(String);
+            IntPtr pInterface = IntPtr.Zero;
+            String wszName = null;
             IPartBase partbase;
             while (!xpspartiterator.IsDone())
             {
