@@ -29,7 +29,7 @@ namespace WELTAREL.XpsFilterPipeline
 
         private IXpsPartGenerator xpsPartGenerator;
         private IXpsPackageReader xpsPackageReader;
-        private IXpsPackagePartWriter xpsPackagepartWriter;
+        private IXpsPackagePartWriter xpsPackagePartWriter;
 
         /// <summary>
         /// The worker thread of the last StartAsync; a new job waits for it before it replaces
@@ -116,7 +116,7 @@ namespace WELTAREL.XpsFilterPipeline
 
                 // The writer field is passed by ref, so the XpsData constructor can assign the
                 // writer that Run later passes to the pipeline.
-                outputxpsdata = new XpsData(ref xpsPackagepartWriter);
+                outputxpsdata = new XpsData(ref xpsPackagePartWriter);
 
                 // Closes the reader from a previous run before replacing it, since the pipeline is
                 // reused across jobs.
@@ -140,7 +140,7 @@ namespace WELTAREL.XpsFilterPipeline
                 WaitForRunThread();
                 xpsPartGenerator = inputxps;
 
-                outputxpsdata = new XpsData(ref xpsPackagepartWriter);
+                outputxpsdata = new XpsData(ref xpsPackagePartWriter);
 
                 if (xpsPackageReader != null)
                 {
@@ -207,7 +207,7 @@ namespace WELTAREL.XpsFilterPipeline
                 pipeline.NewPageEvent += this.HandleEvent_NewPage;
 
                 // Blocking until finished
-                pipeline.Start(xpsPartGenerator, xpsPackagepartWriter);
+                pipeline.Start(xpsPartGenerator, xpsPackagePartWriter);
             }
             catch (Exception ex)
             {
